@@ -92,7 +92,7 @@ namespace VALNORO {
                     // After escaping, the body is plain ASCII, so UTF-8 here mainly governs how
                     // the reply is decoded.
                     wc.Encoding = Encoding.UTF8;
-                    resp = wc.UploadString("https://support.example/api/suporte_relatar.php", data.ToString());
+                    resp = wc.UploadString(Environment.GetEnvironmentVariable("SUPORTE_URL") ?? "https://support.example/api/suporte_relatar.php", data.ToString());
                 }
                 string prot = "", ok = "";
                 // The reply is read as key=value lines. Trim drops a trailing \r, so CRLF replies
